@@ -16,7 +16,7 @@ namespace CashRegisterHelperCORE.Tests
     public class ReceiptServiceTests
     {
         // Two sales (the first with its price and quantity as JSON strings), a free text, a fiscal code,
-        // one payment a method, and a ReportX.
+        // one payment for each method given, and a ReportX.
         static string Receipt(params int[] methods)
         {
             return "{\"FiscalCommands\":["
