@@ -18,6 +18,7 @@ namespace CashRegisterHelperCORE
         public string CashRegisterCode { get; set; }
 
         public string ForwardToIP { get; set; }
+        public string[] AllowedOrigins { get; set; }
         }
 
     public class OutputSettings
@@ -77,8 +78,14 @@ namespace CashRegisterHelperCORE
                                 errMsg = "Invalid price format";
                                 return false;
                             }
+                            if (!decimal.TryParse(sale["Quantity"]?.ToString(), out decimal quantityDecimal))
+                            {
+                                errMsg = "Invalid quantity format";
+                                return false;
+                            }
                             long priceBanI = (long)(priceDecimal * 100);
-                            output.AppendLine($"S^{SingleLine(sale["ItemName"])}^{priceBanI}^{SingleLine(sale["Quantity"])}000^{SingleLine(sale["Unit"])}^{vat}^{SingleLine(sale["ItemGroup"])}");
+                            long quantityBanI = (long)(quantityDecimal * 1000);
+                            output.AppendLine($"S^{SingleLine(sale["ItemName"])}^{priceBanI}^{quantityBanI}^{SingleLine(sale["Unit"])}^{vat}^{SingleLine(sale["ItemGroup"])}");
                             break;
 
                         case "FreeText":
@@ -174,11 +181,11 @@ namespace CashRegisterHelperCORE
                                 return false;
                             }
 
-                            output.AppendLine($"S,1,______,_,__;{SingleLine(sale["ItemName"])};{SingleLine(sale["Price"], "F2")};{SingleLine(sale["Quantity"], "F3")};{SingleLine(sale["ItemGroup"])};1;{vat};0;0;");
+                            output.AppendLine($"S,1,______,_,__;{SingleLine(sale["ItemName"])?.Replace(";", " ")};{SingleLine(sale["Price"], "F2")};{SingleLine(sale["Quantity"], "F3")};{SingleLine(sale["ItemGroup"])};1;{vat};0;0;");
                             break;
 
                         case "FreeText":
-                            output.AppendLine($"P,1,______,_,__;{SingleLine(command["Text"])};;;;");
+                            output.AppendLine($"P,1,______,_,__;{SingleLine(command["Text"])?.Replace(";", " ")};;;;");
                             break;
 
                         case "Payment":

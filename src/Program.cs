@@ -35,7 +35,19 @@ namespace CashRegisterHelperCORE
             // CORS header middleware
             app.Use(async (context, next) =>
             {
-                context.Response.Headers["Access-Control-Allow-Origin"] = "*";
+                // Browsers may call the service only from the origins listed in AllowedOrigins
+                string origin = context.Request.Headers["Origin"];
+                if (!string.IsNullOrEmpty(origin))
+                {
+                    var allowedOrigins = context.RequestServices.GetRequiredService<IOptions<CashRegisterConfig>>().Value.AllowedOrigins;
+                    if (allowedOrigins == null || Array.IndexOf(allowedOrigins, origin) < 0)
+                    {
+                        context.Response.StatusCode = 403;
+                        return;
+                    }
+                    context.Response.Headers["Access-Control-Allow-Origin"] = origin;
+                    context.Response.Headers["Vary"] = "Origin";
+                }
                 context.Response.Headers["Access-Control-Allow-Methods"] = "GET,POST,OPTIONS";
                 context.Response.Headers["Access-Control-Allow-Headers"] = "Accept, Origin, Content-Type";
 
@@ -146,7 +158,7 @@ namespace CashRegisterHelperCORE
                 {
                     string name = Path.GetFileNameWithoutExtension(fileName);
                     string ext = Path.GetExtension(fileName);
-                    fileName = $"{name}_{DateTime.UtcNow:yyyyMMddHHmmss}{ext}";
+                    fileName = $"{name}_{DateTime.UtcNow:yyyyMMddHHmmssfffffff}{ext}";
                 }
 
                 try

@@ -21,7 +21,7 @@ namespace CashRegisterHelperCORE.Tests
         {
             return "{\"FiscalCommands\":["
                 + "{\"Type\":\"Sale\",\"ItemName\":\"Bread & <jam>\\nfresh\",\"Price\":\"4.5\",\"Quantity\":\"2\",\"Unit\":\"buc\",\"VATValue\":\"9\",\"ItemGroup\":\"1\"},"
-                + "{\"Type\":\"Sale\",\"ItemName\":\"Organic whole milk 3.5% fat\",\"Price\":7.99,\"Quantity\":1,\"Unit\":\"l\",\"VATValue\":\"19\",\"ItemGroup\":\"2\"},"
+                + "{\"Type\":\"Sale\",\"ItemName\":\"Organic whole milk 3.5% fat\",\"Price\":7.99,\"Quantity\":1.5,\"Unit\":\"l\",\"VATValue\":\"19\",\"ItemGroup\":\"2\"},"
                 + "{\"Type\":\"FreeText\",\"Text\":\"Thank you\"},"
                 + "{\"Type\":\"FiscalCode\",\"Code\":\"RO123\"},"
                 + string.Concat(methods.Select(method => "{\"Type\":\"Payment\",\"Method\":" + method + ",\"Amount\":16.99},"))
@@ -37,20 +37,30 @@ namespace CashRegisterHelperCORE.Tests
         }
 
         [Fact]
-        public async Task AnswersStatusAndCorsPreflight()
+        public async Task AnswersStatusAndCorsPreflightForAllowedOriginsOnly()
         {
-            using var service = Service.Start(Service.Settings("FiscalNet"));
+            var settings = Service.Settings("FiscalNet");
+            settings["AllowedOrigins:0"] = "http://shop.example";
+            using var service = Service.Start(settings);
             var client = service.CreateClient();
 
             var status = await client.GetAsync("/");
-            var preflight = await client.SendAsync(new HttpRequestMessage(HttpMethod.Options, "/PrintReceipt"));
+            var preflight = new HttpRequestMessage(HttpMethod.Options, "/PrintReceipt");
+            preflight.Headers.Add("Origin", "http://shop.example");
+            var allowed = await client.SendAsync(preflight);
+            var post = new HttpRequestMessage(HttpMethod.Post, "/PrintReceipt") { Content = new StringContent(Receipt(1)) };
+            post.Headers.Add("Origin", "http://other.example");
+            var refused = await client.SendAsync(post);
 
             Assert.Equal("Service is running", await status.Content.ReadAsStringAsync());
-            Assert.Equal(HttpStatusCode.OK, preflight.StatusCode);
-            Assert.Equal("", await preflight.Content.ReadAsStringAsync());
-            foreach (var response in new[] { status, preflight })
+            Assert.False(status.Headers.Contains("Access-Control-Allow-Origin"));
+            Assert.Equal(HttpStatusCode.OK, allowed.StatusCode);
+            Assert.Equal("", await allowed.Content.ReadAsStringAsync());
+            Assert.Equal("http://shop.example", allowed.Headers.GetValues("Access-Control-Allow-Origin").Single());
+            Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+            Assert.False(Directory.Exists(settings["OutputSettings:OutputFolder"]));
+            foreach (var response in new[] { status, allowed })
             {
-                Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
                 Assert.Equal("GET,POST,OPTIONS", response.Headers.GetValues("Access-Control-Allow-Methods").Single());
                 Assert.Equal("Accept, Origin, Content-Type", response.Headers.GetValues("Access-Control-Allow-Headers").Single());
             }
@@ -61,7 +71,7 @@ namespace CashRegisterHelperCORE.Tests
         {
             Assert.Equal(
                 "S^Bread & <jam> fresh^450^2000^buc^2^1\n" +
-                "S^Organic whole milk 3.5% fat^799^1000^l^1^2\n" +
+                "S^Organic whole milk 3.5% fat^799^1500^l^1^2\n" +
                 "TL^Thank you\n" +
                 "CF^RO123\n" +
                 "P^1^1699\n" +
@@ -74,7 +84,7 @@ namespace CashRegisterHelperCORE.Tests
         {
             Assert.Equal(
                 "S,1,______,_,__;Bread & <jam> fresh;4.5;2;1;1;2;0;0;\n" +
-                "S,1,______,_,__;Organic whole milk 3.5% fat;7.99;1.000;2;1;1;0;0;\n" +
+                "S,1,______,_,__;Organic whole milk 3.5% fat;7.99;1.500;2;1;1;0;0;\n" +
                 "P,1,______,_,__;Thank you;;;;\n" +
                 "K,1,______,_,__;RO123;\n" +
                 "T,1,______,_,__;1;16.99;;;;\n" +
@@ -87,7 +97,7 @@ namespace CashRegisterHelperCORE.Tests
         {
             Assert.Equal(
                 "*BREAD & <JAM> FRESH.....000004502000002000210\n" +
-                "*ORGANIC WHOLE MILK 3.5% 000007992000001000120\n" +
+                "*ORGANIC WHOLE MILK 3.5% 000007992000001500120\n" +
                 "KARAT\n" +
                 ";text liber\n" +
                 "PThank you;\n" +
@@ -104,7 +114,7 @@ namespace CashRegisterHelperCORE.Tests
             Assert.Equal(
                 "<Command Name=\"SellPLUwithSpecifiedVAT\">\r\n  <Args>\r\n    <Arg Name=\"NamePLU\" Value=\"Bread &amp; &lt;jam&gt;\nfresh\" />\r\n\t<Arg Name=\"Quantity\" Value=\"2\" />\r\n" +
                 "    <Arg Name=\"OptionVATClass\" Value=\"2\"/>\r\n    <Arg Name=\"Price\" Value=\"4.50\" />\r\n  </Args>\r\n</Command>\n" +
-                "<Command Name=\"SellPLUwithSpecifiedVAT\">\r\n  <Args>\r\n    <Arg Name=\"NamePLU\" Value=\"Organic whole milk 3.5% fat\" />\r\n\t<Arg Name=\"Quantity\" Value=\"1\" />\r\n" +
+                "<Command Name=\"SellPLUwithSpecifiedVAT\">\r\n  <Args>\r\n    <Arg Name=\"NamePLU\" Value=\"Organic whole milk 3.5% fat\" />\r\n\t<Arg Name=\"Quantity\" Value=\"1.5\" />\r\n" +
                 "    <Arg Name=\"OptionVATClass\" Value=\"1\"/>\r\n    <Arg Name=\"Price\" Value=\"7.99\" />\r\n  </Args>\r\n</Command>\n" +
                 "<Command Name=\"OpenReceipt\">\r\n  <Args>\r\n    <Arg Name=\"OperNum\" Value=\"1\" />\r\n    <Arg Name=\"OperPass\" Value=\"0\" />\r\n" +
                 "    <Arg Name=\"OptionReceipType\" Value=\"0\" Compulsory=\"false\"/>\r\n  </Args>\r\n</Command>\n" +
@@ -155,9 +165,12 @@ namespace CashRegisterHelperCORE.Tests
             string body = Receipt(1);
 
             Assert.Equal(Service.Success, await Service.Post(service, body));
+            Assert.Equal(Service.Success, await Service.Post(service, body));
 
-            string written = Assert.Single(Directory.GetFiles(settings["OutputSettings:OutputFolder"]));
-            Assert.Matches(@"^receipt_\d{14}\.txt$", Path.GetFileName(written));
+            string[] files = Directory.GetFiles(settings["OutputSettings:OutputFolder"]);
+            Assert.Equal(2, files.Length);
+            string written = files.Max();
+            Assert.Matches(@"^receipt_\d{21}\.txt$", Path.GetFileName(written));
             string log = File.ReadAllText("CashRegister_" + DateTime.Now.ToString("yyyyMMdd") + ".txt");
             Assert.Contains(body + Environment.NewLine, log);
             Assert.Contains("Output written to " + written + Environment.NewLine, log);
