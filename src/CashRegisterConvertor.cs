@@ -55,12 +55,12 @@ namespace CashRegisterHelperCORE
                     {
                         case "Sale":
                             var sale = command;
-                            string yCashRegisterCode = sale["CashRegisterCode"]?.ToString() ?? "";
-                            if (!string.IsNullOrEmpty(yCashRegisterCode) || !string.IsNullOrEmpty(cashRegisterCode))
+                            string receivedCashRegisterCode = sale["CashRegisterCode"]?.ToString() ?? "";
+                            if (!string.IsNullOrEmpty(receivedCashRegisterCode) || !string.IsNullOrEmpty(cashRegisterCode))
                             {
-                                if (yCashRegisterCode != cashRegisterCode)
+                                if (receivedCashRegisterCode != cashRegisterCode)
                                 {
-                                    errMsg = "Cash register code mismatch, configured code: " + cashRegisterCode + ", received code: " + yCashRegisterCode;
+                                    errMsg = "Cash register code mismatch, configured code: " + cashRegisterCode + ", received code: " + receivedCashRegisterCode;
                                     return false;
                                 }
                             }
@@ -157,12 +157,12 @@ namespace CashRegisterHelperCORE
                     {
                         case "Sale":
                             var sale = command;
-                            string yCashRegisterCode = sale["CashRegisterCode"]?.ToString() ?? "";
-                            if (!string.IsNullOrEmpty(yCashRegisterCode) || !string.IsNullOrEmpty(cashRegisterCode))
+                            string receivedCashRegisterCode = sale["CashRegisterCode"]?.ToString() ?? "";
+                            if (!string.IsNullOrEmpty(receivedCashRegisterCode) || !string.IsNullOrEmpty(cashRegisterCode))
                             {
-                                if (yCashRegisterCode != cashRegisterCode)
+                                if (receivedCashRegisterCode != cashRegisterCode)
                                 {
-                                    errMsg = "Cash register code mismatch, configured code: " + cashRegisterCode + ", received code: " + yCashRegisterCode;
+                                    errMsg = "Cash register code mismatch, configured code: " + cashRegisterCode + ", received code: " + receivedCashRegisterCode;
                                     return false;
                                 }
                             }
@@ -251,12 +251,12 @@ namespace CashRegisterHelperCORE
                     {
                         case "Sale":
                             var sale = command;
-                            string yCashRegisterCode = sale["CashRegisterCode"]?.ToString() ?? "";
-                            if (!string.IsNullOrEmpty(yCashRegisterCode) || !string.IsNullOrEmpty(cashRegisterCode))
+                            string receivedCashRegisterCode = sale["CashRegisterCode"]?.ToString() ?? "";
+                            if (!string.IsNullOrEmpty(receivedCashRegisterCode) || !string.IsNullOrEmpty(cashRegisterCode))
                             {
-                                if (yCashRegisterCode != cashRegisterCode)
+                                if (receivedCashRegisterCode != cashRegisterCode)
                                 {
-                                    errMsg = "Cash register code mismatch, configured code: " + cashRegisterCode + ", received code: " + yCashRegisterCode;
+                                    errMsg = "Cash register code mismatch, configured code: " + cashRegisterCode + ", received code: " + receivedCashRegisterCode;
                                     return false;
                                 }
                             }
@@ -374,12 +374,12 @@ namespace CashRegisterHelperCORE
                     {
                         case "Sale":
                             var sale = command;
-                            string yCashRegisterCode = sale["CashRegisterCode"]?.ToString() ?? "";
-                            if (!string.IsNullOrEmpty(yCashRegisterCode) || !string.IsNullOrEmpty(cashRegisterCode))
+                            string receivedCashRegisterCode = sale["CashRegisterCode"]?.ToString() ?? "";
+                            if (!string.IsNullOrEmpty(receivedCashRegisterCode) || !string.IsNullOrEmpty(cashRegisterCode))
                             {
-                                if (yCashRegisterCode != cashRegisterCode)
+                                if (receivedCashRegisterCode != cashRegisterCode)
                                 {
-                                    errMsg = "Cash register code mismatch, configured code: " + cashRegisterCode + ", received code: " + yCashRegisterCode;
+                                    errMsg = "Cash register code mismatch, configured code: " + cashRegisterCode + ", received code: " + receivedCashRegisterCode;
                                     return false;
                                 }
                             }
