@@ -284,12 +284,12 @@ namespace CashRegisterHelperCORE
                             long priceBanI = (long)(priceDecimal * 100);
                             long quantityBanI = (long)(quantityDecimal * 1000);
                             string itemName = SingleLine(((string)sale["ItemName"]).ToUpper());
-                            string formattedPrice = (itemName.Length > 24 ? itemName.Substring(0, 24) : itemName).PadRight(24, '.');  // Truncate and pad
-                            string formattedValue = priceBanI.ToString("D8");
+                            string formattedItemName = (itemName.Length > 24 ? itemName.Substring(0, 24) : itemName).PadRight(24, '.');  // Truncate and pad
+                            string formattedPrice = priceBanI.ToString("D8");
                             string formattedQuantity = quantityBanI.ToString("D9");
 
 
-                            output.AppendLine($"*{formattedPrice}{formattedValue}2{formattedQuantity}{vat}{SingleLine(sale["ItemGroup"])}0");
+                            output.AppendLine($"*{formattedItemName}{formattedPrice}2{formattedQuantity}{vat}{SingleLine(sale["ItemGroup"])}0");
                             break;
 
                         case "FreeText":
