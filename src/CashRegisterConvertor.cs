@@ -83,9 +83,9 @@ namespace CashRegisterHelperCORE
                                 errMsg = "Invalid quantity format";
                                 return false;
                             }
-                            long priceBanI = (long)(priceDecimal * 100);
-                            long quantityBanI = (long)(quantityDecimal * 1000);
-                            output.AppendLine($"S^{SingleLine(sale["ItemName"])}^{priceBanI}^{quantityBanI}^{SingleLine(sale["Unit"])}^{vat}^{SingleLine(sale["ItemGroup"])}");
+                            long priceBani = (long)(priceDecimal * 100);
+                            long quantityThousandths = (long)(quantityDecimal * 1000);
+                            output.AppendLine($"S^{SingleLine(sale["ItemName"])}^{priceBani}^{quantityThousandths}^{SingleLine(sale["Unit"])}^{vat}^{SingleLine(sale["ItemGroup"])}");
                             break;
 
                         case "FreeText":
@@ -98,8 +98,8 @@ namespace CashRegisterHelperCORE
                                 errMsg = "Invalid price format";
                                 return false;
                             }
-                            long paymentAmountBanI = (long)(paymentAmountDecimal * 100);
-                            output.AppendLine($"P^{SingleLine(command["Method"])}^{paymentAmountBanI}");
+                            long paymentAmountBani = (long)(paymentAmountDecimal * 100);
+                            output.AppendLine($"P^{SingleLine(command["Method"])}^{paymentAmountBani}");
                             break;
 
                         case "FiscalCode":
@@ -281,12 +281,12 @@ namespace CashRegisterHelperCORE
                                 return false;
                             }
 
-                            long priceBanI = (long)(priceDecimal * 100);
-                            long quantityBanI = (long)(quantityDecimal * 1000);
+                            long priceBani = (long)(priceDecimal * 100);
+                            long quantityThousandths = (long)(quantityDecimal * 1000);
                             string itemName = SingleLine(((string)sale["ItemName"]).ToUpper());
                             string formattedItemName = (itemName.Length > 24 ? itemName.Substring(0, 24) : itemName).PadRight(24, '.');  // Truncate and pad
-                            string formattedPrice = priceBanI.ToString("D8");
-                            string formattedQuantity = quantityBanI.ToString("D9");
+                            string formattedPrice = priceBani.ToString("D8");
+                            string formattedQuantity = quantityThousandths.ToString("D9");
 
 
                             output.AppendLine($"*{formattedItemName}{formattedPrice}2{formattedQuantity}{vat}{SingleLine(sale["ItemGroup"])}0");
@@ -304,8 +304,8 @@ namespace CashRegisterHelperCORE
                                 errMsg = "Invalid price format";
                                 return false;
                             }
-                            long paymentAmountBanI = (long)(paymentAmountDecimal * 100);
-                            string formattedPaymentAmount = paymentAmountBanI.ToString("D8");
+                            long paymentAmountBani = (long)(paymentAmountDecimal * 100);
+                            string formattedPaymentAmount = paymentAmountBani.ToString("D8");
                             String methodParam = SingleLine(command["Method"].ToString());
                             if (methodParam == "1")
                             {
@@ -414,7 +414,7 @@ namespace CashRegisterHelperCORE
                                 errMsg = "Invalid price format";
                                 return false;
                             }
-                            long paymentAmountBanI = (long)(paymentAmountDecimal * 100);
+                            long paymentAmountBani = (long)(paymentAmountDecimal * 100);
                             switch ((int)command["Method"])
                             {
                                 case 0:
