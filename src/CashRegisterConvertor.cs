@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security;
 using System.Text;
-using System.Text.Json;
 
 namespace CashRegisterHelperCORE
 {
@@ -319,7 +318,7 @@ namespace CashRegisterHelperCORE
                              {
                                  methodParam = "RQ3VOUCHE    "+ formattedPaymentAmount + "2" + "\nT0000010000VOUCHE";
                              }
-                            output.AppendLine($"{methodParam}");
+                            output.AppendLine(methodParam);
                             output.AppendLine("END KARAT");
                             break;
 
@@ -414,7 +413,6 @@ namespace CashRegisterHelperCORE
                                 errMsg = "Invalid price format";
                                 return false;
                             }
-                            long paymentAmountBani = (long)(paymentAmountDecimal * 100);
                             switch ((int)command["Method"])
                             {
                                 case 0:
