@@ -478,8 +478,8 @@ namespace CashRegisterHelperCORE
             string date = DateTime.Now.ToString("yyyyMMdd");
             string filePath = "CashRegister_" + date + ".txt";
             string dateTimeString = DateTime.Now.ToString("yyyyMMdd HH:mm:ss");
-            string namedBlock = dateTimeString + Environment.NewLine + data + Environment.NewLine;
-            File.AppendAllText(filePath, namedBlock);
+            string logEntry = dateTimeString + Environment.NewLine + data + Environment.NewLine;
+            File.AppendAllText(filePath, logEntry);
         }
     }
 }
