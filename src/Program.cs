@@ -42,7 +42,7 @@ namespace CashRegisterHelperCORE
                     var allowedOrigins = context.RequestServices.GetRequiredService<IOptions<CashRegisterConfig>>().Value.AllowedOrigins;
                     if (allowedOrigins == null || Array.IndexOf(allowedOrigins, origin) < 0)
                     {
-                        context.Response.StatusCode = 403;
+                        context.Response.StatusCode = StatusCodes.Status403Forbidden;
                         return;
                     }
                     context.Response.Headers["Access-Control-Allow-Origin"] = origin;
@@ -53,7 +53,7 @@ namespace CashRegisterHelperCORE
 
                 if (HttpMethods.IsOptions(context.Request.Method))
                 {
-                    context.Response.StatusCode = 200;
+                    context.Response.StatusCode = StatusCodes.Status200OK;
                     await context.Response.CompleteAsync();
                     return;
                 }
